@@ -84,6 +84,7 @@ namespace LandaLia
 				// Example name: log_app.dll_2020_01_31_14_05_09.txt, with the missing file's name
 				// and the local time to the second.
 				string fileName = string.Format("log_{0}_{1:yyyy_MM_dd_HH_mm_ss}.txt",Path.GetFileName(notFoundEx.FileName), DateTime.Now);
+				Directory.CreateDirectory(Program.updater.DefaultLogDirectory);
 				var filePath = Path.Combine(Program.updater.DefaultLogDirectory, fileName);
 				ExtendedConsole.WriteFile(notFoundEx.Message , filePath);
 			}
