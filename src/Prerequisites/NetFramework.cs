@@ -47,8 +47,9 @@ namespace LandaLia.Prerequisites
 		{
 			ActualRelease = GetActualRelease();
 			ActualVersion = GetVersionFromRelease(ActualRelease);
-			// "0" when the expected version is not in the table, which makes Check always fail.
-			ExpectedRelease = versions.FirstOrDefault(v => v.Value.Equals(ExpectedVersion)).Key ?? "0";
+			// The lowest release of the expected version; "0" when the version is not in the table,
+			// which makes Check always fail.
+			ExpectedRelease = versions.Where(v => v.Value.Equals(ExpectedVersion)).OrderBy(v => v.Key).FirstOrDefault().Key ?? "0";
 		}
 
 		private string GetActualRelease()
