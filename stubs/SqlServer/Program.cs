@@ -114,9 +114,15 @@ namespace SqlServerStandIn
 			{
 				WriteMessage(writer, 0xAB, 0, print.Groups[1].Value.Replace("''", "'"));
 			}
+			sql = PrintStatement.Replace(sql, string.Empty);
+			if (string.IsNullOrWhiteSpace(sql))
+			{
+				WriteDone(writer, DoneFinal, 0);
+				return;
+			}
 			try
 			{
-				using (var command = new SqliteCommand(PrintStatement.Replace(sql, string.Empty), db))
+				using (var command = new SqliteCommand(sql, db))
 				using (var reader = command.ExecuteReader())
 				{
 					do
@@ -136,7 +142,7 @@ namespace SqlServerStandIn
 					WriteDone(writer, DoneCount, Math.Max(reader.RecordsAffected, 0));
 				}
 			}
-			catch (SqliteException e)
+			catch (Exception e)
 			{
 				WriteMessage(writer, 0xAA, 16, e.Message);
 				WriteDone(writer, DoneError, 0);
