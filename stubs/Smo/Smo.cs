@@ -56,7 +56,7 @@ namespace Microsoft.SqlServer.Management.Common
 			}
 			catch (SqlException e)
 			{
-				throw new ConnectionException("An exception occurred while executing a Transact-SQL statement or batch.", e);
+				throw new ConnectionException("A batch failed: " + e.Message, e);
 			}
 			return affected;
 		}
