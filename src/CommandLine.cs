@@ -64,12 +64,12 @@ namespace LandaLia
 				{
 					// Splits on the first '=' only, so a value may itself contain '='; "/a=b=c"
 					// gives key "a" and value "b=c".
-					var ee = arg.Split(new[] { '=' }, 2);
+					var keyValue = arg.Split(new[] { '=' }, 2);
 					// Drops the single leading '/' or '-', so "--x" is stored as "-x".
-					var key = ee[0].Substring(1);
+					var key = keyValue[0].Substring(1);
 					// A flag with no '=' is stored with an empty value, which ValidateRequired
 					// rejects only when a value is required.
-					var value = ee.Length > 1 ? ee[1] : "";
+					var value = keyValue.Length > 1 ? keyValue[1] : "";
 					// A repeated key throws ArgumentException from Dictionary.Add; keys are
 					// case-sensitive here.
 					Parameters.NamedParameters.Add(key, value);

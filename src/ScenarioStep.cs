@@ -80,9 +80,9 @@ namespace LandaLia
 
 		protected string ApplyMacros(string text)
 		{
-			foreach (var macros in Macros)
+			foreach (var macro in Macros)
 			{
-				text = text.Replace(macros.Key, macros.Value);
+				text = text.Replace(macro.Key, macro.Value);
 			}
 			return text;
 		}

@@ -106,8 +106,8 @@ namespace LandaLia
 			// When the name attribute is missing the lookup matches nothing and the connection
 			// string is null.
 			var cnfName = cnfRootNode.SelectSingleNode(@"terrasoft/db/general/@connectionStringName")?.Value;
-			var command = string.Format(@"connectionStrings/add[@name=""{0}""]/@connectionString", cnfName);
-			return cnfRootNode.SelectSingleNode(command)?.Value;
+			var xpath = string.Format(@"connectionStrings/add[@name=""{0}""]/@connectionString", cnfName);
+			return cnfRootNode.SelectSingleNode(xpath)?.Value;
 		}
 
 		private void CheckConfigPath()

@@ -17,7 +17,7 @@ namespace LandaLia.Prerequisites
 		ELSE '0'
 	END";
 		
-		private const string DbEngineType = @"Terrasoft.DB.MSSql.MSSqlEngine, Terrasoft.DB.MSSql";
+		private const string MsSqlEngineType = @"Terrasoft.DB.MSSql.MSSqlEngine, Terrasoft.DB.MSSql";
 
 		public int ActualRelease
 		{ get; private set; }
@@ -176,7 +176,7 @@ namespace LandaLia.Prerequisites
 
 		private bool CheckEgineType(string dbEngineType)
 		{
-			return DbEngineType.Equals(dbEngineType);
+			return MsSqlEngineType.Equals(dbEngineType);
 		}
 
 		public override bool Check()
