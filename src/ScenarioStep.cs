@@ -31,8 +31,7 @@ namespace LandaLia
 			// Property name "Params" is matched case-insensitively; a missing Params leaves
 			// Parameters empty.
 			var paramsToken = ((JObject)jsonBody).GetValue("Params", StringComparison.OrdinalIgnoreCase);
-			var parameters = (JObject)paramsToken;
-			FillParametersFromJson(parameters);
+			FillParametersFromJson((JObject)paramsToken);
 		}
 
 		public static ScenarioStep CreateStep(string stepType, JToken jsonBody, Dictionary<string, string> macros)

@@ -75,8 +75,7 @@ namespace LandaLia
 		{
 			try
 			{
-				var executeResult = ScenarioStep.CreateStep(step.Key, step.Value, _macros).Execute();
-				return executeResult;
+				return ScenarioStep.CreateStep(step.Key, step.Value, _macros).Execute();
 			}
 			catch (FileNotFoundException notFoundEx)
 			{

@@ -25,8 +25,7 @@ namespace LandaLia.Prerequisites
 		private static IEnumerable<string> GetUsers()
 		{
 			var currentUser = WindowsIdentity.GetCurrent().Name;
-			var iis_iusrs = "IIS_IUSRS";			
-			return new[] { currentUser, iis_iusrs };
+			return new[] { currentUser, "IIS_IUSRS" };
 		}
 
 		private static void AddAccessRule(string path, string userName, FileSystemRights rights, AccessControlType type)
