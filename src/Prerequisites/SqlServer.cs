@@ -62,7 +62,7 @@ namespace LandaLia.Prerequisites
 				return;
 			}
 			ActualRelease = GetActualRelease();
-			ActualVersion = GetVersionFromRelease(ActualRelease) ?? BasePrerequisite.notAvailableVersion;;			
+			ActualVersion = GetVersionFromRelease(ActualRelease) ?? BasePrerequisite.notAvailableVersion;
 			ActualProductLevel = GetActualProductLevel();
 			// The expected version is the year, optionally followed by a level such as "2014 SP1".
 			var versionInfo = expectedVersion.Split();
