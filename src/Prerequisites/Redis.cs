@@ -68,9 +68,8 @@ namespace LandaLia.Prerequisites
 
 		public override bool Check()
 		{
-			// True only when CompareTo returns 1, meaning the actual version is at least the
-			// expected one.
-			return ActualVersion.CompareTo(ExpectedVersion) > 0;
+			// True when the actual version is at least the expected one.
+			return ActualVersion.CompareTo(ExpectedVersion) >= 0;
 		}
 
 		public override string ToString()

@@ -52,15 +52,14 @@ namespace LandaLia.Prerequisites
 			{
 				return 1;
 			}
-			var compareMajor = string.Compare(MajorVersion, otherVersion.MajorVersion);
-			var compareMinor = string.Compare(MinorVersion, otherVersion.MinorVersion);
-			// Returns 1 when this version is at least the other one and 0 otherwise; the
-			// comparison is ordinal string comparison, so "10" sorts before "9".
-			if (compareMajor > 0 || (compareMajor == 0 && compareMinor >= 0))
-			{
-				return 1;
-			}
-			return 0;
+			// Versions compare as numbers, so 10 is newer than 9; a part that is not a number,
+			// such as the not-available mark, counts as 0.
+			int.TryParse(MajorVersion, out var major);
+			int.TryParse(otherVersion.MajorVersion, out var otherMajor);
+			int.TryParse(MinorVersion, out var minor);
+			int.TryParse(otherVersion.MinorVersion, out var otherMinor);
+			var compareMajor = major.CompareTo(otherMajor);
+			return compareMajor != 0 ? compareMajor : minor.CompareTo(otherMinor);
 		}
 	}
 }

@@ -23,6 +23,22 @@ namespace LandaLia.Tests
 		}
 
 		[Fact]
+		public void RedisMajorVersionsCompareAsNumbers()
+		{
+			using (var layout = new Layout())
+			{
+				var server = Path.Combine(layout.Root, "C:/Program Files/Redis/redis-server.exe");
+				File.Delete(server);
+				File.WriteAllText(server, "#!/bin/sh\necho 'Redis server v=10.0.1 sha=00000000:0 bits=64'\n");
+				Layout.Shell("chmod", "+x", server);
+				var output = layout.Run(Scenario);
+
+				Assert.Contains("\tRedis server version: expected 3.2, actual 10.0\n", output);
+				Assert.Contains("Upgrade process completed SUCCESSFULLY.", output);
+			}
+		}
+
+		[Fact]
 		public void OldFrameworkStopsTheRun()
 		{
 			using (var layout = new Layout())
