@@ -24,8 +24,8 @@ namespace LandaLia.Prerequisites
 			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2012 Redistributable (x86)", Configuration = "x86", Version = "11.0.61030.0", RegPath = @"Dependencies\{33d1fd90-4274-48a1-9bc1-97e33d9c2d6f}" },
 			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2013 Redistributable (x64)", Configuration = "x64", Version = "12.0.30501.0", RegPath = @"Dependencies\{050d4fc8-5d48-4b8f-8972-47c82c46020f}" },
 			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2013 Redistributable (x86)", Configuration = "x86", Version = "12.0.30501.0", RegPath = @"Dependencies\{f65db027-aff3-4070-886a-0d87064aabb1}" },
-			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2015 Redistributable (x64)", Configuration = "x64", Version = "14.0.24215.1", RegPath = @"Dependencies\{d992c12e-cab2-426f-bde3-fb8c53950" },
-			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2015 Redistributable (x86)", Configuration = "x86", Version = "14.0.24215.1", RegPath = @"Dependencies\{e2803110-78b3-4664-a479-3611a3816" },
+			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2015 Redistributable (x64)", Configuration = "x64", Version = "14.0.24215.1", RegPath = @"Dependencies\{d992c12e-cab2-426f-bde3-fb8c53950b0d}" },
+			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2015 Redistributable (x86)", Configuration = "x86", Version = "14.0.24215.1", RegPath = @"Dependencies\{e2803110-78b3-4664-a479-3611a381656a}" },
 			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2017 Redistributable (x64)", Configuration = "x64", Version = "14.11.25325.0", RegPath = @"Dependencies\,,amd64,14.0,bundle" },
 			new VisualCppVersion{ Name = @"Microsoft Visual C++ 2017 Redistributable (x86)", Configuration = "x86", Version = "14.11.25325.0", RegPath = @"Dependencies\,,x86,14.0,bundle" }
 		};

@@ -13,11 +13,14 @@ namespace LandaLia.Tests
 		{
 			using (var layout = new Layout())
 			{
+				var dependencies = Path.Combine(layout.Registry, "ClassesRoot", "installer", "dependencies");
+				Directory.CreateDirectory(Path.Combine(dependencies, "{d992c12e-cab2-426f-bde3-fb8c53950b0d}"));
+				Directory.CreateDirectory(Path.Combine(dependencies, "{e2803110-78b3-4664-a479-3611a381656a}"));
 				var output = layout.Run(Scenario);
 
 				Assert.Contains("\t.NET Framework version: expected 4.7.2, actual 4.7.2\n\tThis is not MS SQL Server\n", output);
 				Assert.Matches(@"\tRedis server version: expected 3\.2, actual \d+\.\d+\n", output);
-				Assert.Contains("\texpected\n\t\tMicrosoft Visual C++ 2017 Redistributable (x64)\n\tactual\n\t\tMicrosoft Visual C++ 2017 Redistributable (x64)\n", output);
+				Assert.Contains("\texpected\n\t\tMicrosoft Visual C++ 2017 Redistributable (x64)\n\tactual\n\t\tMicrosoft Visual C++ 2017 Redistributable (x64)\n\t\tMicrosoft Visual C++ 2015 Redistributable (x86)\n\t\tMicrosoft Visual C++ 2015 Redistributable (x64)\n", output);
 				Assert.Contains("Upgrade process completed SUCCESSFULLY.", output);
 			}
 		}
