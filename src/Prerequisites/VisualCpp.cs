@@ -41,10 +41,17 @@ namespace LandaLia.Prerequisites
 		private List<VisualCppVersion> GetVersions()
 		{
 			// Reads the 32-bit view of HKEY_CLASSES_ROOT\Installer.
-			using (var installerKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32).OpenSubKey("Installer"))
+			using (var classesRootKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32))
+			using (var installerKey = classesRootKey.OpenSubKey("Installer"))
 			{
 				// Keeps entries whose key exists, sorted by name with the newest first.
-				return versions.Where(v => installerKey.OpenSubKey(v.RegPath) != null).OrderByDescending(v => v.Name).ToList();
+				return versions.Where(v =>
+				{
+					using (var versionKey = installerKey.OpenSubKey(v.RegPath))
+					{
+						return versionKey != null;
+					}
+				}).OrderByDescending(v => v.Name).ToList();
 			}
 		}
 
