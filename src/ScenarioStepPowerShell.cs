@@ -35,6 +35,11 @@ namespace LandaLia
 							ExtendedConsole.WriteLineInfo(resultStr);
 						}
 					}
+					// Non-terminating errors don't throw; they fail the step through the catch.
+					if (ps.Streams.Error.Count > 0)
+					{
+						throw new Exception("The script wrote errors");
+					}
 					return true;
 				}
 				catch (Exception ex)

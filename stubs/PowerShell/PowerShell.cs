@@ -65,8 +65,9 @@ namespace System.Management.Automation
 
 		public Collection<PSObject> Invoke()
 		{
-			// A terminating error is written as its message alone, then ends pwsh with exit code 1.
-			var pipeline = string.Format("trap {{ [Console]::Error.WriteLine($_.Exception.Message); exit 1 }}\n& {{\n{0}\n}}{1}\n",
+			// An error record is written as its message alone; a terminating one then ends pwsh
+			// with exit code 1.
+			var pipeline = string.Format("trap {{ [Console]::Error.WriteLine($_.Exception.Message); exit 1 }}\n& {{\n{0}\n}} 2>&1 | ForEach-Object {{ if ($_ -is [System.Management.Automation.ErrorRecord]) {{ [Console]::Error.WriteLine($_.Exception.Message) }} else {{ $_ }} }}{1}\n",
 				_script, string.Concat(_commands.Select(command => " | " + command)));
 			var scriptPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ps1");
 			File.WriteAllText(scriptPath, pipeline);

@@ -17,12 +17,14 @@ namespace LandaLia.Tests
 			}
 		}
 
-		[Fact]
-		public void ThrowingScriptIsLogged()
+		[Theory]
+		[InlineData("throw 'cannot update the site'")]
+		[InlineData("Write-Error 'cannot update the site'\n'done'")]
+		public void FailingScriptIsLogged(string script)
 		{
 			using (var layout = new Layout())
 			{
-				layout.WriteFile("fail.ps1", "throw 'cannot update the site'\n");
+				layout.WriteFile("fail.ps1", script + "\n");
 				var output = layout.Run("{ 'Steps': [ { 'Type': 'PowerShell', 'Params': { 'FileName': '${UpdateScenarioDirectory}/fail.ps1' } } ] }");
 
 				Assert.Contains("cannot update the site", output);
