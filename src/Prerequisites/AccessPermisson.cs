@@ -38,7 +38,8 @@ namespace LandaLia.Prerequisites
 					Directory.CreateDirectory(path);
 				}
 				var securityInfo = Directory.GetAccessControl(path);
-				var accessRule = new FileSystemAccessRule(userName, rights, type);
+				// The rule is inherited by the files and subfolders inside the folder.
+				var accessRule = new FileSystemAccessRule(userName, rights, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, type);
 				// Adds a rule without removing existing ones; running again stacks a duplicate
 				// allow entry.
 				securityInfo.AddAccessRule(accessRule);
