@@ -94,7 +94,7 @@ namespace LandaLia
 			SetLoadFromRemoteSources(@"true");
 			try
 			{
-				var wcProcess = new Process
+				using (var wcProcess = new Process
 				{
 					StartInfo =
 					{
@@ -103,12 +103,14 @@ namespace LandaLia
 						UseShellExecute = false,
 						RedirectStandardOutput = false
 					}
-				};
-				wcProcess.Start();
-				wcProcess.WaitForExit();
-				// Exit codes outside the enum are kept as raw values and fail the check.
-				var exitCode = (ExitCode)wcProcess.ExitCode;
-				success = CheckExitCode(exitCode);
+				})
+				{
+					wcProcess.Start();
+					wcProcess.WaitForExit();
+					// Exit codes outside the enum are kept as raw values and fail the check.
+					var exitCode = (ExitCode)wcProcess.ExitCode;
+					success = CheckExitCode(exitCode);
+				}
 			}
 			catch (Exception e)
 			{
