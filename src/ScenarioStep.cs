@@ -45,7 +45,7 @@ namespace LandaLia
 			{
 				return (ScenarioStep)Activator.CreateInstance(stepTypeType, jsonBody, macros);
 			}
-			catch (Exception e)
+			catch (Exception e) when (e.InnerException != null)
 			{
 				// Activator wraps constructor failures, so the inner exception is rethrown to
 				// surface the real error.
